@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Configuration;
 using System.ServiceModel.Configuration;
 using System.ServiceModel.Channels;
@@ -43,6 +44,7 @@ namespace OrderProcessingLibrary.CustomContext
         /// assemblyname,namespace.classname.
         /// </summary>
         [ConfigurationProperty("managerType", IsRequired = true)]
+        [TypeConverter(typeof(TypeNameConverter))]
         public Type CustomManagerType
         {
             get { return (Type)this["managerType"]; }

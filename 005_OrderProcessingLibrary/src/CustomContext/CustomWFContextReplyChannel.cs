@@ -100,11 +100,12 @@ namespace OrderProcessingLibrary.CustomContext
 
         private RequestContext CreateNewReceiveContext(RequestContext ctx)
         {
-            // The context is read before the message is wrapped. For the XPath manager this reads
-            // the body of the message that will be dispatched.
-            IDictionary<string, string> context = mgr.RetrieveIncomingContext(ctx.RequestMessage);
+            // The manager reads a copy, since the XPath manager reads the body; another copy is
+            // dispatched.
+            MessageBuffer buffer = ctx.RequestMessage.CreateBufferedCopy(int.MaxValue);
+            IDictionary<string, string> context = mgr.RetrieveIncomingContext(buffer.CreateMessage());
 
-            CustomWFRequestContext req = new CustomWFRequestContext(ctx, mgr);
+            CustomWFRequestContext req = new CustomWFRequestContext(ctx, mgr, buffer.CreateMessage());
 
             // Only a non-empty context is attached. Without an instanceId property the workflow
             // layer treats the message as having no existing instance.
@@ -112,8 +113,8 @@ namespace OrderProcessingLibrary.CustomContext
             {
                 ContextMessageProperty prop = new ContextMessageProperty(context);
 
-                // Applied to req.RequestMessage, which is the same message object as
-                // ctx.RequestMessage, so the property is seen downstream.
+                // Applied to req.RequestMessage, the copy that is dispatched, so the property is
+                // seen downstream.
                 prop.AddOrReplaceInMessage(req.RequestMessage);
             }
 

@@ -15,12 +15,12 @@ namespace OrderProcessingLibrary.CustomContext
         private ICustomContextManager mgr;
 
         /// <summary>
-        /// Every member forwards to this context, so replies go out unchanged.
+        /// Every member forwards to this context; replies go out once the manager has saved their context.
         /// </summary>
         private RequestContext innerContext;
 
         /// <summary>
-        /// Never assigned. RequestMessage reads the inner context instead.
+        /// Copy of the inner request message, which the manager may already have read.
         /// </summary>
         private Message requestMsg;
 
@@ -30,16 +30,29 @@ namespace OrderProcessingLibrary.CustomContext
         /// </summary>
         /// <param name="innerContext">inner request context</param>
         /// <param name="manager">context manager with which we resolve workflow instances</param>
-        public CustomWFRequestContext(RequestContext innerContext, ICustomContextManager manager)
+        /// <param name="requestMessage">copy of the inner request message</param>
+        public CustomWFRequestContext(RequestContext innerContext, ICustomContextManager manager, Message requestMessage)
         {
             //save out the manager so we can use it during our reply context to save the data
             mgr = manager;
             this.innerContext = innerContext;
+            requestMsg = requestMessage;
         }
 
         /// <summary>
-        /// Abort, Close and the Reply overloads are plain pass-throughs. The manager's
-        /// SaveOutgoingContext is not called on any of these paths.
+        /// Lets the manager save the context of the reply from a copy, and returns the reply to send.
+        /// </summary>
+        private Message SaveOutgoingContext(Message message)
+        {
+            if (message == null)
+                return null;
+            MessageBuffer buffer = message.CreateBufferedCopy(int.MaxValue);
+            mgr.SaveOutgoingContext(buffer.CreateMessage());
+            return buffer.CreateMessage();
+        }
+
+        /// <summary>
+        /// Abort and Close are plain pass-throughs; the Reply overloads save the reply's context first.
         /// </summary>
         public override void Abort()
         {
@@ -49,13 +62,13 @@ namespace OrderProcessingLibrary.CustomContext
 
         public override IAsyncResult BeginReply(Message message, TimeSpan timeout, AsyncCallback callback, object state)
         {
-            return innerContext.BeginReply(message, timeout, callback, state);
+            return innerContext.BeginReply(SaveOutgoingContext(message), timeout, callback, state);
         }
 
 
         public override IAsyncResult BeginReply(Message message, AsyncCallback callback, object state)
         {
-            return innerContext.BeginReply(message, callback, state);
+            return innerContext.BeginReply(SaveOutgoingContext(message), callback, state);
         }
 
 
@@ -79,23 +92,23 @@ namespace OrderProcessingLibrary.CustomContext
 
         public override void Reply(Message message, TimeSpan timeout)
         {
-            innerContext.Reply(message, timeout);
+            innerContext.Reply(SaveOutgoingContext(message), timeout);
         }
 
 
         public override void Reply(Message message)
         {
-            innerContext.Reply(message);
+            innerContext.Reply(SaveOutgoingContext(message));
         }
 
 
         /// <summary>
-        /// Returns the inner request message itself. The reply channel relies on this so the
+        /// Returns the copy of the request message. The reply channel relies on this so the
         /// context property it adds lands on the message the dispatcher reads.
         /// </summary>
         public override Message RequestMessage
         {
-            get { return innerContext.RequestMessage; }
+            get { return requestMsg; }
         }
     }
 }

@@ -14,6 +14,11 @@ namespace OrderProcessingLibrary.CustomContext
     public class XPathContextManager : ICustomContextManager
     {
         /// <summary>
+        /// Workflow instance IDs by the correlation value of their replies, shared by the process.
+        /// </summary>
+        private static readonly Dictionary<string, string> instanceIds = new Dictionary<string, string>();
+
+        /// <summary>
         /// Returns a dictionary containing the instanceId property. This is resolved by executing the XPath
         /// statement on the message; the resulting string value is then used to lookup the corresponding instance Id
         /// </summary>
@@ -55,9 +60,9 @@ namespace OrderProcessingLibrary.CustomContext
         /// <returns>Instance ID or nothing, if not found</returns>
         private string LookupInstanceIdentifier(string messageDataValue)
         {
-            // Always returns an empty string, so the check below never adds instanceId and the
-            // result of this manager is always empty.
-            return String.Empty;
+            string instanceId;
+            lock (instanceIds)
+                return instanceIds.TryGetValue(messageDataValue, out instanceId) ? instanceId : String.Empty;
         }
 
         /// <summary>
@@ -131,8 +136,7 @@ namespace OrderProcessingLibrary.CustomContext
                         //get workflow ID from the message context
                         string wfID = GetWorkflowIdFromMessage(msg);
 
-                        // Requires both the correlation value and the workflow ID. SaveMapping has
-                        // an empty body, so nothing is stored.
+                        // Requires both the correlation value and the workflow ID.
                         if (!String.IsNullOrEmpty(wfID)) SaveMapping(wfID, messageDataValue);
                     }
                 }
@@ -146,6 +150,8 @@ namespace OrderProcessingLibrary.CustomContext
         /// <param name="messageDataValue">Value of the query</param>
         private void SaveMapping(string wfID, string messageDataValue)
         {
+            lock (instanceIds)
+                instanceIds[messageDataValue] = wfID;
         }
 
         /// <summary>
