@@ -72,8 +72,15 @@ namespace System.Workflow.ComponentModel
         protected internal void RaiseEvent(DependencyProperty dependencyEvent, object sender, EventArgs e)
         {
             Delegate handler = GetValue(dependencyEvent) as Delegate;
-            if (handler != null)
-                handler.DynamicInvoke(sender, e);
+            try
+            {
+                if (handler != null)
+                    handler.DynamicInvoke(sender, e);
+            }
+            catch (TargetInvocationException error)
+            {
+                throw error.InnerException;
+            }
         }
     }
 
