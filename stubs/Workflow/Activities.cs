@@ -67,14 +67,11 @@ namespace System.Workflow.Activities
 
         protected internal override ActivityExecutionStatus Execute(ActivityExecutionContext executionContext)
         {
-            Activity root = this;
-            while (root.Parent != null)
-                root = root.Parent;
             List<Activity> children = new List<Activity>();
             foreach (object data in InitialChildData ?? new object[0])
             {
                 // A new instance of the workflow type holds an untouched copy of the template child.
-                Activity child = ((Activity)Activator.CreateInstance(root.GetType())).GetActivityByName(Activities[0].Name);
+                Activity child = ((Activity)Activator.CreateInstance(Root.GetType())).GetActivityByName(Activities[0].Name);
                 child.Parent = this;
                 if (ChildInitialized != null)
                     ChildInitialized(this, new ReplicatorChildEventArgs(data, child));

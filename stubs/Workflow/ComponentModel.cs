@@ -155,13 +155,12 @@ namespace System.Workflow.ComponentModel
 
         public Guid WorkflowInstanceId
         {
-            get
-            {
-                Activity root = this;
-                while (root.Parent != null)
-                    root = root.Parent;
-                return root.Instance == null ? Guid.Empty : root.Instance.InstanceId;
-            }
+            get { return Root.Instance == null ? Guid.Empty : Root.Instance.InstanceId; }
+        }
+
+        internal Activity Root
+        {
+            get { return Parent == null ? this : Parent.Root; }
         }
 
         protected internal virtual ActivityExecutionStatus Execute(ActivityExecutionContext executionContext)
