@@ -20,14 +20,15 @@ namespace Tests
             }
         }
 
-        /// <summary>Submits a report, follows the link of the manager's mail, and checks the mail that answers.</summary>
-        static void Decide(string employee, string manager, string link, string answer)
+        /// <summary>Submits a report, follows the link of the manager's mail, and checks the mail that answers the employee.</summary>
+        static void Decide(string employee, string employeeEmail, string manager, string link, string answer)
         {
             using (RunningProgram mail = RunningProgram.MailServer())
             using (RunningProgram service = RunningProgram.Server(Service))
             {
                 Submit(employee);
                 mail.WaitFor("END MESSAGE");
+                Assert.Contains("From: " + employeeEmail, mail.Output);
                 Assert.Contains("To: " + manager, mail.Output);
                 Assert.Contains("Amount: 42.50", mail.Output);
                 Assert.Matches(Address + "Approve/\\?wfid=[0-9a-f-]{36}", mail.Output);
@@ -36,19 +37,20 @@ namespace Tests
                     web.DownloadString(url);
                 mail.WaitFor("END MESSAGE", 2);
                 Assert.Contains("Subject: " + answer, mail.Output);
+                Assert.Contains("To: " + employeeEmail, mail.Output);
             }
         }
 
         [Fact]
         public void The_manager_approves_by_link()
         {
-            Decide("Alex", "brian.walker@corp.example", "Approve", "Expense report approved");
+            Decide("Alex", "alex@corp.example", "brian.walker@corp.example", "Approve", "Expense report approved");
         }
 
         [Fact]
         public void The_manager_rejects_by_link()
         {
-            Decide("Chris", "dana.morgan@corp.example", "Reject", "Expense report rejected");
+            Decide("Chris", "chris@corp.example", "dana.morgan@corp.example", "Reject", "Expense report rejected");
         }
 
         [Fact]

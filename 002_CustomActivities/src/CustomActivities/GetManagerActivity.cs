@@ -35,6 +35,13 @@ namespace CustomActivities
             set { managerName = value; }
         }
 
+        private string employeeEmail;
+        public string EmployeeEmail
+        {
+            get { return employeeEmail; }
+            set { employeeEmail = value; }
+        }
+
         public static DependencyProperty EmployeeNameProperty =
             DependencyProperty.Register("EmployeeName", typeof(string), typeof(GetManagerActivity));
 
@@ -63,6 +70,7 @@ namespace CustomActivities
                 ManagerEmail = manager.Email;
                 ManagerName = manager.Name;
             }
+            EmployeeEmail = orgChart.Keys.Where(p => p.Name == EmployeeName).Select(p => p.Email).FirstOrDefault();
 
             return ActivityExecutionStatus.Closed;
         }

@@ -81,12 +81,12 @@ namespace CustomActivities
             RaiseEvent(InvokingEvent, this, new EventArgs());
             
 
-            SmtpClient client = new SmtpClient();
-            
-
-            var m = new MailMessage(FromAddress, ToAddress, Subject, Body);
-            m.IsBodyHtml = true;
-            client.Send(m);
+            using (SmtpClient client = new SmtpClient())
+            using (var m = new MailMessage(FromAddress, ToAddress, Subject, Body))
+            {
+                m.IsBodyHtml = true;
+                client.Send(m);
+            }
 
             return ActivityExecutionStatus.Closed;
         }

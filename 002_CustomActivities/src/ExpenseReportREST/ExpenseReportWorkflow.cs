@@ -43,6 +43,9 @@ namespace ExpenseReportREST
             this.CanModifyActivities = true;
             TypedOperationInfo rejectOperation = new TypedOperationInfo();
             TypedOperationInfo approveOperation = new TypedOperationInfo();
+            ActivityBind rejectToAddressBind = new ActivityBind();
+            ActivityBind approveToAddressBind = new ActivityBind();
+            ActivityBind fromAddressBind = new ActivityBind();
             ActivityBind toAddressBind = new ActivityBind();
             ActivityBind employeeNameBind = new ActivityBind();
             ActivityBind reportBind = new ActivityBind();
@@ -66,7 +69,9 @@ namespace ExpenseReportREST
             this.sendMailActivity3.FromAddress = "donotreply@corp.example";
             this.sendMailActivity3.Name = "sendMailActivity3";
             this.sendMailActivity3.Subject = "Expense report rejected";
-            this.sendMailActivity3.ToAddress = "alex@corp.example";
+            rejectToAddressBind.Name = "getManagerActivity1";
+            rejectToAddressBind.Path = "EmployeeEmail";
+            this.sendMailActivity3.SetBinding(SendMailActivity.ToAddressProperty, rejectToAddressBind);
             // 
             // sendMailActivity4
             // 
@@ -74,7 +79,9 @@ namespace ExpenseReportREST
             this.sendMailActivity4.FromAddress = "donotreply@corp.example";
             this.sendMailActivity4.Name = "sendMailActivity4";
             this.sendMailActivity4.Subject = "Expense report approved";
-            this.sendMailActivity4.ToAddress = "alex@corp.example";
+            approveToAddressBind.Name = "getManagerActivity1";
+            approveToAddressBind.Path = "EmployeeEmail";
+            this.sendMailActivity4.SetBinding(SendMailActivity.ToAddressProperty, approveToAddressBind);
             // 
             // receiveActivity3
             // 
@@ -105,9 +112,11 @@ namespace ExpenseReportREST
             // sendMailActivity1
             // 
             this.sendMailActivity1.Body = null;
-            this.sendMailActivity1.FromAddress = "alex@corp.example";
             this.sendMailActivity1.Name = "sendMailActivity1";
             this.sendMailActivity1.Subject = "Expense Report for approval";
+            fromAddressBind.Name = "getManagerActivity1";
+            fromAddressBind.Path = "EmployeeEmail";
+            this.sendMailActivity1.SetBinding(SendMailActivity.FromAddressProperty, fromAddressBind);
             toAddressBind.Name = "getManagerActivity1";
             toAddressBind.Path = "ManagerEmail";
             this.sendMailActivity1.Invoking += new EventHandler(this.PrepMessage);
