@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Configuration;
@@ -98,6 +100,55 @@ namespace Tests
                 listener.Close();
                 factory.Close();
             }
+        }
+
+        [Fact]
+        public void A_session_listener_hands_on_its_channels_unwrapped()
+        {
+            Uri address = new Uri("net.tcp://localhost:8094/session");
+            CustomBinding binding = new CustomBinding(new CustomWFContextBindingElement { ContextManagerType = typeof(XPathContextManager) },
+                new TextMessageEncodingBindingElement(), new TcpTransportBindingElement());
+            IChannelListener<IDuplexSessionChannel> listener = binding.BuildChannelListener<IDuplexSessionChannel>(address);
+            listener.Open();
+            IChannelFactory<IDuplexSessionChannel> factory = new CustomBinding(new TextMessageEncodingBindingElement(), new TcpTransportBindingElement()).BuildChannelFactory<IDuplexSessionChannel>();
+            factory.Open();
+            try
+            {
+                factory.CreateChannel(new EndpointAddress(address)).BeginOpen(null, null);
+                Assert.NotNull(listener.AcceptChannel(TimeSpan.FromSeconds(10)));
+            }
+            finally
+            {
+                listener.Close();
+                factory.Abort();
+            }
+        }
+
+        /// <summary>An inner reply channel that is closed: every receive gives no request context.</summary>
+        class ClosedReplyChannel : RealProxy
+        {
+            public ClosedReplyChannel() : base(typeof(IReplyChannel)) { }
+
+            public override IMessage Invoke(IMessage message)
+            {
+                IMethodCallMessage call = (IMethodCallMessage)message;
+                object result = call.MethodName.Contains("TryReceive") ? (object)true : null;
+                return new ReturnMessage(result, call.Args, call.ArgCount, call.LogicalCallContext, call);
+            }
+        }
+
+        [Fact]
+        public void A_closed_inner_channel_gives_no_request_on_every_receive_path()
+        {
+            ChannelManagerBase manager = (ChannelManagerBase)new BasicHttpBinding().BuildChannelListener<IReplyChannel>(new Uri("http://localhost:8095/closed"));
+            IReplyChannel channel = new CustomWFContextReplyChannel(manager, (IReplyChannel)new ClosedReplyChannel().GetTransparentProxy(), new XPathContextManager());
+            RequestContext request;
+            Assert.Null(channel.ReceiveRequest(TimeSpan.Zero));
+            Assert.Null(channel.EndReceiveRequest(null));
+            Assert.True(channel.TryReceiveRequest(TimeSpan.Zero, out request));
+            Assert.Null(request);
+            Assert.True(channel.EndTryReceiveRequest(null, out request));
+            Assert.Null(request);
         }
     }
 }

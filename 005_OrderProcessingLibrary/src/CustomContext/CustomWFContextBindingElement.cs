@@ -84,7 +84,7 @@ namespace OrderProcessingLibrary.CustomContext
             if (context == null)
                 throw new ArgumentNullException("context");
             // Only these channel shapes are let through. The listener wraps only IReplyChannel, so
-            // the other two shapes are accepted here but produce no channel.
+            // the other two shapes pass through without the custom context.
             if ((typeof(TChannel) != typeof(IReplyChannel)) &&
                 (typeof(TChannel) != typeof(IReplySessionChannel)) &&
                 (typeof(TChannel) != typeof(IDuplexSessionChannel)))

@@ -53,10 +53,9 @@ namespace OrderProcessingLibrary.CustomContext
                 return (TChannel)(object)(new CustomWFContextReplyChannel(this, (IReplyChannel)(object)innerChannel, contextmanager));
             }
 
-            // Any channel shape other than IReplyChannel gives default(TChannel), which is null.
-            // The binding element still advertises session and duplex shapes, so those listeners
-            // would accept nothing.
-            return default(TChannel);
+            // Any channel shape other than IReplyChannel, such as the session and duplex shapes that
+            // the binding element advertises, is passed back unwrapped, without the custom context.
+            return innerChannel;
         }
 
         protected override TChannel OnAcceptChannel(TimeSpan timeout)

@@ -93,13 +93,16 @@ namespace OrderProcessingLibrary.CustomContext
         public RequestContext EndReceiveRequest(IAsyncResult result)
         {
             RequestContext ctx = innerChannel.EndReceiveRequest(result);
-            // The inner call may return null when the channel closes. In that case
-            // ctx.RequestMessage throws here, both on this path and in ReceiveRequest.
+            // The inner call may return null when the channel closes; that null is passed back.
             return CreateNewReceiveContext(ctx);
         }
 
         private RequestContext CreateNewReceiveContext(RequestContext ctx)
         {
+            // A closed or faulted inner channel gives a null request context: there is nothing to wrap.
+            if (ctx == null)
+                return null;
+
             // The manager reads a copy, since the XPath manager reads the body; another copy is
             // dispatched.
             MessageBuffer buffer = ctx.RequestMessage.CreateBufferedCopy(int.MaxValue);

@@ -20,8 +20,8 @@ namespace OrderProcessingLibrary.CustomContext
     }
 
     /// <summary>
-    /// BasicMap lets each XPathMapping be added with a bare element, without add, remove or clear
-    /// tags.
+    /// The attribute's collection type is not applied to the collection, which keeps the default
+    /// AddRemoveClearMap: each XPathMapping is added with an add element.
     /// </summary>
     [ConfigurationCollection(typeof(XPathMapping), CollectionType = ConfigurationElementCollectionType.BasicMap)]
     public class XPathMappingsCollection : ConfigurationElementCollection
