@@ -7,7 +7,7 @@ namespace Tests
 {
     public class ExpenseReportTests
     {
-        const string Service = "002_CustomActivities/bin/Debug/net48/ExpenseReportREST.exe";
+        const string Service = "ExpenseReportREST/bin/Debug/net48/ExpenseReportREST.exe";
         const string Address = "http://localhost:8731/ExpenseReportREST/";
 
         static void Submit(string employee)

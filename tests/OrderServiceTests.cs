@@ -12,7 +12,7 @@ namespace Tests
 {
     public class OrderServiceTests
     {
-        const string OrderService = "006_OrderProcessingWorkflows/bin/Debug/net48/OrderProcessingWorkflows.exe";
+        const string OrderService = "OrderProcessingWorkflows/bin/Debug/net48/OrderProcessingWorkflows.exe";
         const string Suppliers = "stubs/SupplierService/bin/Debug/net48/SupplierService.exe";
 
         static IOrderService Channel()
@@ -25,7 +25,7 @@ namespace Tests
         {
             using (RunningProgram suppliers = RunningProgram.Server(Suppliers))
             using (RunningProgram service = RunningProgram.Server(OrderService))
-            using (RunningProgram client = RunningProgram.Mono("003_WFClient/bin/Debug/net48/WFClient.exe"))
+            using (RunningProgram client = RunningProgram.Mono("WFClient/bin/Debug/net48/WFClient.exe"))
             {
                 client.WaitFor("12345");
                 Assert.Equal(0, client.Finish());
@@ -43,7 +43,7 @@ namespace Tests
             using (RunningProgram suppliers = RunningProgram.Server(Suppliers))
             using (RunningProgram service = RunningProgram.Server(OrderService))
             {
-                using (RunningProgram first = RunningProgram.Mono("004_Client/bin/Debug/net48/Client.exe", home))
+                using (RunningProgram first = RunningProgram.Mono("Client/bin/Debug/net48/Client.exe", home))
                 {
                     Assert.Equal(0, first.Finish());
                     Assert.Contains("No workflow id found, starting a new workflow\nsaved workflow id to user settings", first.Output);
@@ -51,7 +51,7 @@ namespace Tests
                 string settings = Directory.GetFiles(home, "user.config", SearchOption.AllDirectories)[0];
                 string id = Regex.Match(File.ReadAllText(settings), "<value>([0-9a-f-]{36})</value>").Groups[1].Value;
                 Assert.NotEmpty(id);
-                using (RunningProgram second = RunningProgram.Mono("004_Client/bin/Debug/net48/Client.exe", home))
+                using (RunningProgram second = RunningProgram.Mono("Client/bin/Debug/net48/Client.exe", home))
                 {
                     Assert.Equal(0, second.Finish());
                     Assert.Equal("workflow instance found, invoking operation on existing workflow", second.Output);
