@@ -89,7 +89,7 @@ namespace OrderProcessingWorkflows {
             this.writeLineActivity2.Name = "writeLineActivity2";
             activitybind1.Name = "faultHandlerActivity1";
             activitybind1.Path = "Fault.Message";
-            this.writeLineActivity2.SetBinding(WriteLineActivity.OutputTextProperty, ((System.Workflow.ComponentModel.ActivityBind)(activitybind1)));
+            this.writeLineActivity2.SetBinding(WriteLineActivity.OutputTextProperty, activitybind1);
             // 
             // receiveSupplierNotification
             // 
@@ -101,7 +101,7 @@ namespace OrderProcessingWorkflows {
             activitybind2.Name = "writeLineActivity1";
             activitybind2.Path = "OutputText";
             workflowparameterbinding1.ParameterName = "order";
-            workflowparameterbinding1.SetBinding(System.Workflow.ComponentModel.WorkflowParameterBinding.ValueProperty, ((System.Workflow.ComponentModel.ActivityBind)(activitybind2)));
+            workflowparameterbinding1.SetBinding(System.Workflow.ComponentModel.WorkflowParameterBinding.ValueProperty, activitybind2);
             this.receiveSupplierNotification.ParameterBindings.Add(workflowparameterbinding1);
             typedoperationinfo1.ContractType = typeof(ISupplierNotify);
             typedoperationinfo1.Name = "OrderShipped";
@@ -140,7 +140,7 @@ namespace OrderProcessingWorkflows {
             // 
             this.saveOrderActivity1.CurrentOrder = null;
             this.saveOrderActivity1.Name = "saveOrderActivity1";
-            this.saveOrderActivity1.OrderIdentifier = new System.Guid("00000000-0000-0000-0000-000000000000");
+            this.saveOrderActivity1.OrderIdentifier = System.Guid.Empty;
             // 
             // faultHandlersActivity1
             // 
@@ -155,7 +155,7 @@ namespace OrderProcessingWorkflows {
             this.replicatorActivity1.ExecutionType = System.Workflow.Activities.ExecutionType.Parallel;
             this.replicatorActivity1.Name = "replicatorActivity1";
             this.replicatorActivity1.ChildInitialized += new System.EventHandler<System.Workflow.Activities.ReplicatorChildEventArgs>(this.InitChild);
-            this.replicatorActivity1.SetBinding(System.Workflow.Activities.ReplicatorActivity.InitialChildDataProperty, ((System.Workflow.ComponentModel.ActivityBind)(activitybind3)));
+            this.replicatorActivity1.SetBinding(System.Workflow.Activities.ReplicatorActivity.InitialChildDataProperty, activitybind3);
             // 
             // receiveActivity2
             // 
@@ -164,11 +164,11 @@ namespace OrderProcessingWorkflows {
             activitybind4.Name = "authorizePaymentActivity1";
             activitybind4.Path = "PaymentInfo";
             workflowparameterbinding2.ParameterName = "payment";
-            workflowparameterbinding2.SetBinding(System.Workflow.ComponentModel.WorkflowParameterBinding.ValueProperty, ((System.Workflow.ComponentModel.ActivityBind)(activitybind4)));
+            workflowparameterbinding2.SetBinding(System.Workflow.ComponentModel.WorkflowParameterBinding.ValueProperty, activitybind4);
             activitybind5.Name = "authorizePaymentActivity1";
             activitybind5.Path = "AuthCode";
             workflowparameterbinding3.ParameterName = "(ReturnValue)";
-            workflowparameterbinding3.SetBinding(System.Workflow.ComponentModel.WorkflowParameterBinding.ValueProperty, ((System.Workflow.ComponentModel.ActivityBind)(activitybind5)));
+            workflowparameterbinding3.SetBinding(System.Workflow.ComponentModel.WorkflowParameterBinding.ValueProperty, activitybind5);
             this.receiveActivity2.ParameterBindings.Add(workflowparameterbinding2);
             this.receiveActivity2.ParameterBindings.Add(workflowparameterbinding3);
             typedoperationinfo3.ContractType = typeof(IOrderService);
@@ -183,11 +183,11 @@ namespace OrderProcessingWorkflows {
             activitybind6.Name = "saveOrderActivity1";
             activitybind6.Path = "OrderIdentifier";
             workflowparameterbinding4.ParameterName = "(ReturnValue)";
-            workflowparameterbinding4.SetBinding(System.Workflow.ComponentModel.WorkflowParameterBinding.ValueProperty, ((System.Workflow.ComponentModel.ActivityBind)(activitybind6)));
+            workflowparameterbinding4.SetBinding(System.Workflow.ComponentModel.WorkflowParameterBinding.ValueProperty, activitybind6);
             activitybind7.Name = "saveOrderActivity1";
             activitybind7.Path = "CurrentOrder";
             workflowparameterbinding5.ParameterName = "order";
-            workflowparameterbinding5.SetBinding(System.Workflow.ComponentModel.WorkflowParameterBinding.ValueProperty, ((System.Workflow.ComponentModel.ActivityBind)(activitybind7)));
+            workflowparameterbinding5.SetBinding(System.Workflow.ComponentModel.WorkflowParameterBinding.ValueProperty, activitybind7);
             this.receiveActivity1.ParameterBindings.Add(workflowparameterbinding4);
             this.receiveActivity1.ParameterBindings.Add(workflowparameterbinding5);
             typedoperationinfo4.ContractType = typeof(IOrderService);

@@ -50,7 +50,7 @@ namespace OrderProcessingLibrary.CustomContext
             {
                 // The cast through object is needed because the compiler cannot convert between
                 // the generic TChannel and a concrete type directly.
-                return (TChannel)(object)(new CustomWFContextReplyChannel(this, (IReplyChannel)(object)innerChannel, contextmanager));
+                return (TChannel)(object)(new CustomWFContextReplyChannel(this, (IReplyChannel)innerChannel, contextmanager));
             }
 
             // Any channel shape other than IReplyChannel, such as the session and duplex shapes that
