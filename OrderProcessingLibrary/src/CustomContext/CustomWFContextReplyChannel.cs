@@ -92,9 +92,8 @@ namespace OrderProcessingLibrary.CustomContext
 
         public RequestContext EndReceiveRequest(IAsyncResult result)
         {
-            RequestContext ctx = innerChannel.EndReceiveRequest(result);
             // The inner call may return null when the channel closes; that null is passed back.
-            return CreateNewReceiveContext(ctx);
+            return CreateNewReceiveContext(innerChannel.EndReceiveRequest(result));
         }
 
         private RequestContext CreateNewReceiveContext(RequestContext ctx)
@@ -151,14 +150,12 @@ namespace OrderProcessingLibrary.CustomContext
 
         public RequestContext ReceiveRequest(TimeSpan timeout)
         {
-            RequestContext ctx = innerChannel.ReceiveRequest(timeout);
-            return CreateNewReceiveContext(ctx);
+            return CreateNewReceiveContext(innerChannel.ReceiveRequest(timeout));
         }
 
         public RequestContext ReceiveRequest()
         {
-            RequestContext ctx = innerChannel.ReceiveRequest();
-            return CreateNewReceiveContext(ctx);
+            return CreateNewReceiveContext(innerChannel.ReceiveRequest());
         }
 
         /// <summary>

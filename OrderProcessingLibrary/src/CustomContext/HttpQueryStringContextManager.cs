@@ -29,8 +29,7 @@ namespace OrderProcessingLibrary.CustomContext
                 if (m.Success)
                 {
                     // Group 1 is the whole hyphenated identifier, without the "wfid=" prefix.
-                    string instanceId = m.Groups[1].Value;
-                    ret["instanceId"] = instanceId;
+                    ret["instanceId"] = m.Groups[1].Value;
                 }
             }
 

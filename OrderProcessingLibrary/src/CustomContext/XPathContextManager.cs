@@ -99,12 +99,10 @@ namespace OrderProcessingLibrary.CustomContext
         {
             // If the "XPathContextManagement" section is missing or of another type, the result is
             // null. Both callers treat null as "no mappings" and do nothing.
-            object section = ConfigurationManager.GetSection("XPathContextManagement");
+            XPathCorrelationSection correlationSection = ConfigurationManager.GetSection("XPathContextManagement") as XPathCorrelationSection;
 
-            if (section != null && section as XPathCorrelationSection != null)
+            if (correlationSection != null)
             {
-                XPathCorrelationSection correlationSection = section as XPathCorrelationSection;
-
                 // A new list is built on every call, so each message reads configuration again.
                 return new List<XPathMapping>(correlationSection.Mappings.OfType<XPathMapping>());
             }
