@@ -17,7 +17,7 @@ namespace OrderProcessingLibrary.CustomContext
         /// This is the listener built by the next binding element in the stack. Every lifetime call
         /// is forwarded to it, so this listener never owns a transport itself.
         /// </summary>
-        private IChannelListener innerChannel;
+        private IChannelListener<TChannel> innerListener;
 
         /// <summary>
         /// Custom context constructor
@@ -30,9 +30,9 @@ namespace OrderProcessingLibrary.CustomContext
             //just the built in HTTP query string and XPath cases
             contextmanager = (ICustomContextManager)Activator.CreateInstance(contextManagerType);
 
-            //save off our inner channel, this is what the custom channel builds upon, in this case - a reply channel.
+            //save off our inner listener, this is what the custom listener builds upon.
 
-            innerChannel = context.BuildInnerChannelListener<TChannel>();
+            innerListener = context.BuildInnerChannelListener<TChannel>();
         }
 
         /// <summary>
@@ -60,7 +60,7 @@ namespace OrderProcessingLibrary.CustomContext
 
         protected override TChannel OnAcceptChannel(TimeSpan timeout)
         {
-            return InternalAcceptChannel(((IChannelListener<TChannel>)innerChannel).AcceptChannel(timeout));
+            return InternalAcceptChannel(innerListener.AcceptChannel(timeout));
         }
 
 
@@ -68,32 +68,32 @@ namespace OrderProcessingLibrary.CustomContext
         {
             // The begin call passes straight through. The wrapping is done in OnEndAcceptChannel,
             // so both the synchronous and asynchronous accept paths return the decorated channel.
-            return ((IChannelListener<TChannel>)innerChannel).BeginAcceptChannel(timeout, callback, state);
+            return innerListener.BeginAcceptChannel(timeout, callback, state);
         }
 
 
         protected override TChannel OnEndAcceptChannel(IAsyncResult result)
         {
-            return InternalAcceptChannel(((IChannelListener<TChannel>)innerChannel).EndAcceptChannel(result));
+            return InternalAcceptChannel(innerListener.EndAcceptChannel(result));
         }
 
 
         protected override IAsyncResult OnBeginWaitForChannel(TimeSpan timeout, AsyncCallback callback, object state)
         {
             // The wait operations only report that a channel is ready, so they need no wrapping.
-            return innerChannel.BeginWaitForChannel(timeout, callback, state);
+            return innerListener.BeginWaitForChannel(timeout, callback, state);
         }
 
 
         protected override bool OnEndWaitForChannel(IAsyncResult result)
         {
-            return innerChannel.EndWaitForChannel(result);
+            return innerListener.EndWaitForChannel(result);
         }
 
 
         protected override bool OnWaitForChannel(TimeSpan timeout)
         {
-            return innerChannel.WaitForChannel(timeout);
+            return innerListener.WaitForChannel(timeout);
         }
 
         /// <summary>
@@ -102,48 +102,48 @@ namespace OrderProcessingLibrary.CustomContext
         /// </summary>
         public override Uri Uri
         {
-            get { return innerChannel.Uri; }
+            get { return innerListener.Uri; }
         }
 
         protected override void OnAbort()
         {
-            innerChannel.Abort();
+            innerListener.Abort();
         }
 
 
         protected override IAsyncResult OnBeginClose(TimeSpan timeout, AsyncCallback callback, object state)
         {
-            return innerChannel.BeginClose(timeout, callback, state);
+            return innerListener.BeginClose(timeout, callback, state);
         }
 
 
         protected override IAsyncResult OnBeginOpen(TimeSpan timeout, AsyncCallback callback, object state)
         {
-            return innerChannel.BeginOpen(timeout, callback, state);
+            return innerListener.BeginOpen(timeout, callback, state);
         }
 
 
         protected override void OnClose(TimeSpan timeout)
         {
-            innerChannel.Close(timeout);
+            innerListener.Close(timeout);
         }
 
 
         protected override void OnEndClose(IAsyncResult result)
         {
-            innerChannel.EndClose(result);
+            innerListener.EndClose(result);
         }
 
 
         protected override void OnEndOpen(IAsyncResult result)
         {
-            innerChannel.EndOpen(result);
+            innerListener.EndOpen(result);
         }
 
 
         protected override void OnOpen(TimeSpan timeout)
         {
-            innerChannel.Open(timeout);
+            innerListener.Open(timeout);
         }
     }
 }
