@@ -11,8 +11,7 @@ namespace OrderProcessingLibrary
         /// <summary>
         /// Marked one-way, so the caller gets no reply or fault once the message is sent.
         /// </summary>
-        [OperationContract(IsOneWay        
-            =true)]
+        [OperationContract(IsOneWay=true)]
         void OrderShipped(string order);
     }
 }
