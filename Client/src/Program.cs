@@ -69,8 +69,8 @@ namespace Client
                         CreditCardNumber = "4111111111111111",
                         CustomerName = "alex"
                     });
-                // Clearing the id makes the next run start a new workflow, since line 22 treats an
-                // empty value as no saved workflow.
+                // Clearing the id makes the next run start a new workflow, since the check above treats
+                // an empty value as no saved workflow.
                 Properties.Settings.Default.workflowId = string.Empty;
                 Properties.Settings.Default.Save();
             }
