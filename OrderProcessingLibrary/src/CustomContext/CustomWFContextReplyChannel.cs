@@ -11,11 +11,6 @@ namespace OrderProcessingLibrary.CustomContext
     /// </summary>
     public class CustomWFContextReplyChannel : ChannelBase, IReplyChannel
     {
-        /// <summary>
-        /// Not used by any code in this class.
-        /// </summary>
-        private const int MAX_BUFFER_SIZE = 1024;
-
         private IReplyChannel innerChannel;
 
         private ICustomContextManager mgr;
